@@ -1,10 +1,8 @@
 using gardenor.lims.autovalidation.av.EventArgs;
 using gardenor.lims.autovalidation.Rule;
 using gardenor.lims.autovalidation.ResultData;
-using gardenor.lims.autovalidation.ResultStatus;
 using gardenor.lims.autovalidation.Test;
 using AutoMapper;
-using gardenor.lims.autovalidation.RuleResult;
 using gardenor.lims.common;
 using Riok.Mapperly.Abstractions;
 

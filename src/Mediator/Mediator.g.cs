@@ -19,7 +19,7 @@ namespace Mediator
                 var handlerCopy = handler;
                 var pipelineCopy = pipeline;
 
-                handler = (message, cancellationToken) => pipelineCopy.Handle(message, cancellationToken, handlerCopy);
+                handler = (message, cancellationToken) => pipelineCopy.Handle(message, handlerCopy, cancellationToken);
             }
 
             _rootHandler = handler;
@@ -52,7 +52,7 @@ namespace Mediator
                 var handlerCopy = handler;
                 var pipelineCopy = pipeline;
 
-                handler = (message, cancellationToken) => pipelineCopy.Handle(message, cancellationToken, handlerCopy);
+                handler = (message, cancellationToken) => pipelineCopy.Handle(message, handlerCopy, cancellationToken);
             }
 
             _rootHandler = handler;
@@ -92,23 +92,21 @@ namespace Mediator
         {
             private readonly System.IServiceProvider _sp;
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
             public CommandClassHandlerWrapper<gardenor.lims.autovalidation.CreateUpdateResultCommand, gardenor.lims.common.ExecutionResult> Wrapper_For_gardenor_lims_autovalidation_CreateUpdateResultCommand => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<CommandClassHandlerWrapper<gardenor.lims.autovalidation.CreateUpdateResultCommand, gardenor.lims.common.ExecutionResult>>(_sp);
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
             public CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.CheckQcStatus.CheckQCStatusCommand, gardenor.lims.common.ExecutionResult> Wrapper_For_gardenor_lims_autovalidation_CQRS_CheckQcStatus_CheckQCStatusCommand => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.CheckQcStatus.CheckQCStatusCommand, gardenor.lims.common.ExecutionResult>>(_sp);
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
             public CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.DeltaCheck.DeltaCheckCommand, gardenor.lims.common.ExecutionResult> Wrapper_For_gardenor_lims_autovalidation_CQRS_DeltaCheck_DeltaCheckCommand => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.DeltaCheck.DeltaCheckCommand, gardenor.lims.common.ExecutionResult>>(_sp);
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
             public CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.LinearityCheck.LinearityCheckCommand, gardenor.lims.common.ExecutionResult> Wrapper_For_gardenor_lims_autovalidation_CQRS_LinearityCheck_LinearityCheckCommand => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.LinearityCheck.LinearityCheckCommand, gardenor.lims.common.ExecutionResult>>(_sp);
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
             public CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.StopResult.StopResultCommand, gardenor.lims.common.ExecutionResult> Wrapper_For_gardenor_lims_autovalidation_CQRS_StopResult_StopResultCommand => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.StopResult.StopResultCommand, gardenor.lims.common.ExecutionResult>>(_sp);
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
             public CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.ValidateUserRules.ValidateUserRulesCommand, gardenor.lims.common.ExecutionResult> Wrapper_For_gardenor_lims_autovalidation_CQRS_ValidateUserRules_ValidateUserRulesCommand => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.ValidateUserRules.ValidateUserRulesCommand, gardenor.lims.common.ExecutionResult>>(_sp);
+
+            public CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.UpdateResultValidationClarityCommand, gardenor.lims.common.ExecutionResult> Wrapper_For_gardenor_lims_autovalidation_CQRS_UpdateResultValidationClarityCommand => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.UpdateResultValidationClarityCommand, gardenor.lims.common.ExecutionResult>>(_sp);
+
+            public CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.RuleAction.RuleActionCommand, gardenor.lims.common.ExecutionResult> Wrapper_For_gardenor_lims_autovalidation_CQRS_RuleAction_RuleActionCommand => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<CommandClassHandlerWrapper<gardenor.lims.autovalidation.CQRS.RuleAction.RuleActionCommand, gardenor.lims.common.ExecutionResult>>(_sp);
 
             public DICache(System.IServiceProvider sp)
             {
@@ -154,6 +152,18 @@ namespace Mediator
         {
             ThrowIfNull(message, nameof(message));
             return _diCache.Wrapper_For_gardenor_lims_autovalidation_CQRS_ValidateUserRules_ValidateUserRulesCommand.Handle(message, cancellationToken);
+        }
+
+      public System.Threading.Tasks.ValueTask<gardenor.lims.common.ExecutionResult> Send(gardenor.lims.autovalidation.CQRS.UpdateResultValidationClarityCommand message, System.Threading.CancellationToken cancellationToken = default)
+        {
+            ThrowIfNull(message, nameof(message));
+            return _diCache.Wrapper_For_gardenor_lims_autovalidation_CQRS_UpdateResultValidationClarityCommand.Handle(message, cancellationToken);
+        }
+
+      public System.Threading.Tasks.ValueTask<gardenor.lims.common.ExecutionResult> Send(gardenor.lims.autovalidation.CQRS.RuleAction.RuleActionCommand message, System.Threading.CancellationToken cancellationToken = default)
+        {
+            ThrowIfNull(message, nameof(message));
+            return _diCache.Wrapper_For_gardenor_lims_autovalidation_CQRS_RuleAction_RuleActionCommand.Handle(message, cancellationToken);
         }
 
         public System.Threading.Tasks.ValueTask<TResponse> Send<TResponse>(IRequest<TResponse> request, System.Threading.CancellationToken cancellationToken = default)
@@ -203,6 +213,18 @@ namespace Mediator
                 return System.Runtime.CompilerServices.Unsafe.As<System.Threading.Tasks.ValueTask<gardenor.lims.common.ExecutionResult>, System.Threading.Tasks.ValueTask<TResponse>>(ref task);
             }
 
+            if (command is gardenor.lims.autovalidation.CQRS.UpdateResultValidationClarityCommand updateresultvalidationclaritycommand)
+            {
+                var task = Send(updateresultvalidationclaritycommand, cancellationToken);
+                return System.Runtime.CompilerServices.Unsafe.As<System.Threading.Tasks.ValueTask<gardenor.lims.common.ExecutionResult>, System.Threading.Tasks.ValueTask<TResponse>>(ref task);
+            }
+
+            if (command is gardenor.lims.autovalidation.CQRS.RuleAction.RuleActionCommand ruleactioncommand)
+            {
+                var task = Send(ruleactioncommand, cancellationToken);
+                return System.Runtime.CompilerServices.Unsafe.As<System.Threading.Tasks.ValueTask<gardenor.lims.common.ExecutionResult>, System.Threading.Tasks.ValueTask<TResponse>>(ref task);
+            }
+
             ThrowArgumentNullOrInvalidMessage(command, nameof(command));
             return default;
         }
@@ -212,6 +234,14 @@ namespace Mediator
             System.Threading.CancellationToken cancellationToken = default)
         {
             ThrowInvalidMessage(command);
+            return null;
+        }
+
+        public System.Collections.Generic.IAsyncEnumerable<object?> CreateStream(
+            object message,
+            System.Threading.CancellationToken cancellationToken = default)
+        {
+            ThrowInvalidMessage(message);
             return null;
         }
 
@@ -259,6 +289,16 @@ namespace Mediator
                   return result;
                }
                case gardenor.lims.autovalidation.CQRS.ValidateUserRules.ValidateUserRulesCommand command:
+               {
+                  var result = await Send(command, cancellationToken).ConfigureAwait(false);
+                  return result;
+               }
+               case gardenor.lims.autovalidation.CQRS.UpdateResultValidationClarityCommand command:
+               {
+                  var result = await Send(command, cancellationToken).ConfigureAwait(false);
+                  return result;
+               }
+               case gardenor.lims.autovalidation.CQRS.RuleAction.RuleActionCommand command:
                {
                   var result = await Send(command, cancellationToken).ConfigureAwait(false);
                   return result;

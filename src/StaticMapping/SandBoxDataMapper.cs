@@ -194,7 +194,7 @@ namespace gardenor.lims.autovalidation.StaticMapping
         /// Returns a blank record for any non-null entity. None of the entity's fields are carried
         /// over.
         /// </summary>
-        public static CreateUpdateSandBoxDto SandBoxEntityToCreateUpdateSandBoxDto(SandBoxEntity sandBoxEntity)
+        public static CreateUpdateSandBoxDto SandBoxEntityToCreateUpdateSandBoxDto(this SandBoxEntity sandBoxEntity)
         {
             if (sandBoxEntity == null) { return null; }
             var result = new CreateUpdateSandBoxDto();
@@ -204,7 +204,7 @@ namespace gardenor.lims.autovalidation.StaticMapping
         /// Builds a sandbox record from the stored entity, converting each stored previous result
         /// into its record form.
         /// </summary>
-        public static SandBoxDto SandBoxEntityToSandBoxDto(SandBoxEntity sandBoxEntity)
+        public static SandBoxDto SandBoxEntityToSandBoxDto(this SandBoxEntity sandBoxEntity)
         {
             if (sandBoxEntity == null) { return null; }
 
@@ -261,7 +261,7 @@ namespace gardenor.lims.autovalidation.StaticMapping
         /// <summary>
         /// Null list gives null. The output keeps the input's count and order.
         /// </summary>
-        public static List<SandBoxDto> SandBoxEntityListToSandBoxDtoList(List<SandBoxEntity> sandBoxEntity)
+        public static List<SandBoxDto> SandBoxEntityListToSandBoxDtoList(this List<SandBoxEntity> sandBoxEntity)
         {
             if (sandBoxEntity != null)
             {
@@ -274,7 +274,7 @@ namespace gardenor.lims.autovalidation.StaticMapping
         /// Null list gives null. The output keeps the input's count and order, and null elements
         /// map to null.
         /// </summary>
-        public static List<ResultDataDto> SandBoxDtoListToResultDataList(List<SandBoxDto> resultDataDto)
+        public static List<ResultDataDto> SandBoxDtoListToResultDataList(this List<SandBoxDto> resultDataDto)
         {
             if (resultDataDto != null)
             {

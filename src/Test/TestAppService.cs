@@ -4,13 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Domain.Repositories;
-using gardenor.lims.autovalidation.Permissions;
 using Volo.Abp.Application.Services;
 using Volo.Abp;
 using FluentValidation;
 using FluentValidation.Results;
 using gardenor.lims.autovalidation.PagedResultToSelectTwo;
-using gardenor.lims.autovalidation.Attachments;
 
 namespace gardenor.lims.autovalidation.Test
 {

@@ -1,8 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using gardenor.lims.autovalidation.av.Validators;
 using gardenor.lims.autovalidation.ResultData;
-using gardenor.lims.shared.Application.Contracts;
-using gardenor.lims.shared.Application.Contracts.Log;
 using Microsoft.Extensions.Logging;
 using Volo.Abp.Application.Services;
 

@@ -1,5 +1,4 @@
 using gardenor.lims.autovalidation.av.EventArgs;
-using gardenor.lims.autovalidation.av.KafkaHandlerEventArgs;
 using gardenor.lims.autovalidation.Instrument;
 
 using gardenor.lims.autovalidation.Localization;
@@ -65,7 +64,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
 
                         // The event carries the external platform's instrument id, so the local
                         // Guid has to be looked up first.
-                        Guid? instrumentId = await InstrumentAppService.GetIdByPritavikInstrumentIdAsync(eventData.InstrumentId)
+                        Guid? instrumentId = await InstrumentAppService.GetIdByGlabInstrumentIdAsync(eventData.InstrumentId)
                                                                             .ConfigureAwait(false);
                         if (instrumentId == null)
                         {

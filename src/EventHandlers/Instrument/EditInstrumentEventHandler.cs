@@ -1,5 +1,4 @@
 using gardenor.lims.autovalidation.av.EventArgs;
-using gardenor.lims.autovalidation.av.KafkaHandlerEventArgs;
 using gardenor.lims.autovalidation.Instrument;
 
 using gardenor.lims.autovalidation.Localization;
@@ -60,7 +59,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
 
                         // The lookup goes by the external platform's id. A null result means no
                         // local instrument is linked to it yet.
-                        Guid? instrumentId = await InstrumentAppService.GetIdByPritavikInstrumentIdAsync(eventData.InstrumentId)
+                        Guid? instrumentId = await InstrumentAppService.GetIdByGlabInstrumentIdAsync(eventData.InstrumentId)
                                                                             .ConfigureAwait(false);
                         // An edit for an unknown instrument is logged as a warning and then
                         // created from the event data, so a missed create event does not lose the

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Volo.Abp.Application.Services;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.EventBus.Distributed;
-using Volo.Abp.EventBus.Local;
 using Volo.Abp.MultiTenancy;
 
 namespace gardenor.lims.autovalidation.EventHandlers.ResultData

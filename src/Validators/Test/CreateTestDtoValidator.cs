@@ -15,14 +15,14 @@ public class CreateTestDtoValidator : AbstractValidator<CreateTestDto>
         IStringLocalizer<autovalidationResource> localizer)
     {
         Repository = repository;
-        // Each PritavikTestId may appear on only one test entity.
-        RuleFor(x => x.PritavikTestId).Must(NotExistsPritavikTestId).WithMessage(localizer["autovalidation:402"]);
+        // Each GlabTestId may appear on only one test entity.
+        RuleFor(x => x.GlabTestId).Must(NotExistsPritavikTestId).WithMessage(localizer["autovalidation:402"]);
     }
 
     private bool NotExistsPritavikTestId(int pritavikTestId)
     {
         // Blocks on the async query because FluentValidation's Must runs synchronously here; a
         // matching test in the repository fails validation.
-        return !Repository.AnyAsync(x => x.PritavikTestId == pritavikTestId).Result;
+        return !Repository.AnyAsync(x => x.GlabTestId == pritavikTestId).Result;
     }
 }

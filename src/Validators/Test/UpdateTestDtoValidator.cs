@@ -24,7 +24,7 @@ public class UpdateTestDtoValidator : AbstractValidator<UpdateTestDto>
     private bool NotExistsTestName(int pritavikTestId, string testName)
     {
         // Names match case-insensitively and ignoring surrounding spaces; the test's own
-        // PritavikTestId is excluded, so keeping its current name passes.
-        return !Repository.GetQueryableAsync().Result.Any(x => x.Name.ToLower().Trim() == testName.ToLower().Trim() && x.PritavikTestId != pritavikTestId);
+        // GlabTestId is excluded, so keeping its current name passes.
+        return !Repository.GetQueryableAsync().Result.Any(x => x.Name.ToLower().Trim() == testName.ToLower().Trim() && x.GlabTestId != pritavikTestId);
     }
 }

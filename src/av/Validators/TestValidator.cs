@@ -31,8 +31,8 @@ namespace gardenor.lims.autovalidation.av.Validators
                 return false;
             }
 
-            // Looks the test up by the request's TestId through GetByPritavikTestIdAsync.
-            var test = await this.TestAppService.GetByPritavikTestIdAsync(request.TestId).ConfigureAwait(false);
+            // Looks the test up by the request's TestId through GetByGlabTestIdAsync.
+            var test = await this.TestAppService.GetByGlabTestIdAsync(request.TestId).ConfigureAwait(false);
             // A null AVActive counts the same as false.
             if (test is null ||
                 !test.AVActive.HasValue ||

@@ -47,7 +47,7 @@ namespace gardenor.lims.autovalidation.av.Validators
             {
                 MaxResultCount = 1000,
                 IsActive = true,
-                AffectedTests = [(await this.TestAppService.GetByPritavikTestIdAsync(request.TestId).ConfigureAwait(false)).Name]
+                AffectedTests = [(await this.TestAppService.GetByGlabTestIdAsync(request.TestId).ConfigureAwait(false)).Name]
             }).ConfigureAwait(false)).Items.ToList();
 
             foreach (var ruleGroup in ruleGroups)
