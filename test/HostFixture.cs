@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using gardenor.lims.autovalidation.Test;
 using Volo.Abp.Uow;
 
 namespace gardenor.lims.autovalidation.Tests;
@@ -36,6 +37,9 @@ public sealed class HostFixture : IDisposable
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<T>())!;
     }
+
+    public Task<TestDto> CreateTestAsync(int glabTestId, string name, bool isActive = true) =>
+        PostAsync<TestDto>("/api/app/test", new CreateTestDto { GlabTestId = glabTestId, Name = name, IsActive = isActive, AVActive = true });
 
     public void Dispose()
     {

@@ -29,4 +29,19 @@ public class TestApiTests(HostFixture host)
         var response = await host.Client.GetAsync($"/api/app/test/{Guid.NewGuid()}");
         Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
     }
+
+    [Fact]
+    public async Task Test_list_filters_by_GlabTestId_name_fragment_and_IsActive()
+    {
+        var albumin = await host.CreateTestAsync(9101, "Albumin 9101");
+        var inactive = await host.CreateTestAsync(9102, "Bilirubin 9102", isActive: false);
+
+        var byGlabId = await host.Client.GetFromJsonAsync<PagedResultDto<TestDto>>("/api/app/test?GlabTestId=9101");
+        var byName = await host.Client.GetFromJsonAsync<PagedResultDto<TestDto>>("/api/app/test?Name=BUMIN 91");
+        var inactiveOnly = await host.Client.GetFromJsonAsync<PagedResultDto<TestDto>>("/api/app/test?IsActive=false&MaxResultCount=1000");
+
+        Assert.Equal(albumin.Id, Assert.Single(byGlabId!.Items).Id);
+        Assert.Equal(albumin.Id, Assert.Single(byName!.Items).Id);
+        Assert.Equal(inactive.Id, Assert.Single(inactiveOnly!.Items).Id);
+    }
 }
