@@ -1,7 +1,10 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using gardenor.lims.autovalidation.Instrument;
+using gardenor.lims.autovalidation.ResultData;
 using gardenor.lims.autovalidation.Test;
+using gardenor.lims.autovalidation.TestInstrument;
 using Volo.Abp.Uow;
 
 namespace gardenor.lims.autovalidation.Tests;
@@ -40,6 +43,33 @@ public sealed class HostFixture : IDisposable
 
     public Task<TestDto> CreateTestAsync(int glabTestId, string name, bool isActive = true) =>
         PostAsync<TestDto>("/api/app/test", new CreateTestDto { GlabTestId = glabTestId, Name = name, IsActive = isActive, AVActive = true });
+
+    /// <summary>An instrument that runs the given tests, all switched on for auto-validation.</summary>
+    public async Task<InstrumentDto> SetUpLabAsync(int glabInstrumentId, params (int GlabTestId, string Name)[] tests)
+    {
+        var links = new List<CreateTestInstrumentDto>();
+        foreach (var test in tests)
+        {
+            links.Add(new CreateTestInstrumentDto { TestId = (await CreateTestAsync(test.GlabTestId, test.Name)).Id, IsActive = true, AVActive = true });
+        }
+        return await PostAsync<InstrumentDto>("/api/app/instrument", new CreateInstrumentDto
+        {
+            GlabInstrumentId = glabInstrumentId, Name = $"Analyser {glabInstrumentId}", IsActive = true, AVActive = true, TestInstrumentDtos = links
+        });
+    }
+
+    /// <summary>A resulted result of the visit, stored through the HTTP API.</summary>
+    public Task<ResultDataDto> StoreResultAsync(long visitId, int resultId, int glabInstrumentId, int glabTestId, string testName, string result,
+        Action<CreateUpdateResultDataDto>? change = null)
+    {
+        var input = new CreateUpdateResultDataDto
+        {
+            VisitId = visitId, SampleId = (int)visitId, ResultId = resultId, InstrumentId = glabInstrumentId, TestId = glabTestId, TestName = testName,
+            Result = result, TestStatusId = (int)TestStatusEnum.Resulted, ResultDate = DateTime.Now, LowRange = 70, HighRange = 110
+        };
+        change?.Invoke(input);
+        return PostAsync<ResultDataDto>("/api/app/result-data", input);
+    }
 
     public void Dispose()
     {
