@@ -68,6 +68,8 @@ public class autovalidationDbContext : AbpDbContext<autovalidationDbContext>
             ConvertPreviousResults(b.Property(x => x.PreviousResults));
             b.HasOne(x => x.Test).WithMany().HasForeignKey(x => x.TestId).HasPrincipalKey(x => x.GlabTestId);
             b.HasOne(x => x.Instrument).WithMany().HasForeignKey(x => x.InstrumentId).HasPrincipalKey(x => x.GlabInstrumentId);
+            b.Navigation(x => x.Test).AutoInclude();
+            b.Navigation(x => x.Instrument).AutoInclude();
         });
     }
 

@@ -91,6 +91,16 @@ namespace gardenor.lims.autovalidation.SandBox
             return sorting;
         }
 
+        /// <summary>
+        /// Each stored result named in the input becomes one sandbox row; the first row is returned.
+        /// </summary>
+        public override async Task<SandBoxDto> CreateAsync(CreateUpdateSandBoxDto input)
+        {
+            var entities = ObjectMapper.Map<CreateUpdateSandBoxDto, List<SandBoxEntity>>(input);
+            await Repository.InsertManyAsync(entities, autoSave: true).ConfigureAwait(false);
+            return entities.FirstOrDefault().SandBoxEntityToSandBoxDto();
+        }
+
         public async Task DeleteAllAsync()
         {
             var scopeFactory = LazyServiceProvider.LazyGetRequiredService<IServiceScopeFactory>();
