@@ -45,7 +45,9 @@ public class InstrumentManager : DomainService
         InstrumentRepository.FirstOrDefaultAsync(x => x.GlabInstrumentId == glabInstrumentId);
 
     public async Task<Guid?> GetInstrumentGuidByGlabInstrumentId(int glabInstrumentId) =>
-        (await GetInstrumentEntityByGlabInstrumentId(glabInstrumentId))?.Id;
+        await AsyncExecuter.FirstOrDefaultAsync((await InstrumentRepository.GetQueryableAsync())
+            .Where(x => x.GlabInstrumentId == glabInstrumentId)
+            .Select(x => (Guid?)x.Id));
 
     public async Task<InstrumentEntity> AddOrUpdateTestInstrumentCollectionAsync(Guid instrumentId, List<TestInstrumentEntity> testInstruments)
     {

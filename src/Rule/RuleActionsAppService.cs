@@ -24,68 +24,32 @@ public class RuleActionsAppService : autovalidationAppService, IRuleActionsAppSe
         return Task.CompletedTask;
     }
 
-    public async Task AutoValidateAsync(int resultId)
+    public Task AutoValidateAsync(int resultId) =>
+        ActAsync(sandBox => sandBox.AutoValidateAsync(resultId), new AutoValidateEventArgs { ResultId = resultId });
+
+    public Task AddCommentAsync(int resultId, string comment) =>
+        ActAsync(sandBox => sandBox.AddCommentAsync(resultId, comment), new AddCommentEventArgs { ResultId = resultId, Comment = comment });
+
+    public Task RerunAsync(int resultId) =>
+        ActAsync(sandBox => sandBox.RerunAsync(resultId), new RerunEventArgs { ResultId = resultId });
+
+    public Task StopTestAsync(string comment, int resultId) =>
+        ActAsync(sandBox => sandBox.StopAsync(comment, null, null, resultId), new StopResultEventArgs { ResultId = resultId, Comment = comment });
+
+    public Task StopSampleAsync(string comment, int sampleId) =>
+        ActAsync(sandBox => sandBox.StopAsync(comment, null, sampleId, null), new StopSampleEventArgs { SampleId = sampleId, Comment = comment });
+
+    public Task StopVisitAsync(string comment, long visitId) =>
+        ActAsync(sandBox => sandBox.StopAsync(comment, visitId, null, null), new StopVisitEventArgs { VisitId = visitId, Comment = comment });
+
+    /// <summary>The dry-run action on the sandbox, or the live one through the handlers and the bus.</summary>
+    private async Task ActAsync<TEventArgs>(Func<ISandBoxAppService, Task> dryRunAction, TEventArgs eventArgs) where TEventArgs : TenantEventArgs
     {
         if (DryRun)
         {
-            await SandBoxAppService.AutoValidateAsync(resultId);
+            await dryRunAction(SandBoxAppService);
             return;
         }
-        await RunAsync(new AutoValidateEventArgs { ResultId = resultId });
-    }
-
-    public async Task AddCommentAsync(int resultId, string comment)
-    {
-        if (DryRun)
-        {
-            await SandBoxAppService.AddCommentAsync(resultId, comment);
-            return;
-        }
-        await RunAsync(new AddCommentEventArgs { ResultId = resultId, Comment = comment });
-    }
-
-    public async Task RerunAsync(int resultId)
-    {
-        if (DryRun)
-        {
-            await SandBoxAppService.RerunAsync(resultId);
-            return;
-        }
-        await RunAsync(new RerunEventArgs { ResultId = resultId });
-    }
-
-    public async Task StopTestAsync(string comment, int resultId)
-    {
-        if (DryRun)
-        {
-            await SandBoxAppService.StopAsync(comment, null, null, resultId);
-            return;
-        }
-        await RunAsync(new StopResultEventArgs { ResultId = resultId, Comment = comment });
-    }
-
-    public async Task StopSampleAsync(string comment, int sampleId)
-    {
-        if (DryRun)
-        {
-            await SandBoxAppService.StopAsync(comment, null, sampleId, null);
-            return;
-        }
-        await RunAsync(new StopSampleEventArgs { SampleId = sampleId, Comment = comment });
-    }
-
-    public async Task StopVisitAsync(string comment, long visitId)
-    {
-        if (DryRun)
-        {
-            await SandBoxAppService.StopAsync(comment, visitId, null, null);
-            return;
-        }
-        await RunAsync(new StopVisitEventArgs { VisitId = visitId, Comment = comment });
-    }
-
-    private async Task RunAsync<TEventArgs>(TEventArgs eventArgs) where TEventArgs : TenantEventArgs
-    {
         eventArgs.Tenant = CurrentTenant.Name ?? "";
         foreach (var handler in LazyServiceProvider.LazyGetRequiredService<IEnumerable<IActionHandler>>())
         {
