@@ -88,6 +88,15 @@ public class MessageTests(HostFixture host)
     }
 
     [Fact]
+    public async Task A_result_event_for_a_test_its_instrument_does_not_run_is_refused_as_over_HTTP()
+    {
+        await host.SetUpLabAsync(10500);
+        await host.CreateTestAsync(10501, "Ferritin501");
+        await HandleAsync(new ResultDataEventArgs { Tenant = "lab", VisitId = 105, SampleId = 105, ResultId = 10501, InstrumentId = 10500, TestId = 10501, TestName = "Ferritin501", TestStatusId = 2 });
+        Assert.Empty(await host.InScopeAsync(sp => sp.GetRequiredService<IResultDataAppService>().GetByVisitIdAsync(105)));
+    }
+
+    [Fact]
     public async Task Through_the_broker_a_published_result_is_stored_and_its_failed_validation_publishes_a_stop()
     {
         var configuration = host.Factory.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
