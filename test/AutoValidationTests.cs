@@ -46,7 +46,7 @@ public class AutoValidationTests(HostFixture host)
         var stopped = await ValidateAsync(result);
 
         Assert.Equal((byte)AVStatusEnum.Pass, stopped.AVStatusId);
-        Assert.StartsWith("lab note", stopped.Comment);
+        Assert.Equal("lab note" + Environment.NewLine + "lab note", stopped.Comment);
     }
 
     [Fact]

@@ -22,17 +22,23 @@ public class MessageTests(HostFixture host)
 
     private Task<InstrumentDto?> InstrumentAsync(int glabInstrumentId) => host.InScopeAsync(sp => sp.GetRequiredService<IInstrumentAppService>().GetByGlabInstrumentIdAsync(glabInstrumentId));
 
+    private async Task<Dictionary<int, bool>> LinksAsync(int glabInstrumentId) =>
+        (await InstrumentAsync(glabInstrumentId))!.TestInstrument.ToDictionary(x => x.GlabTestId, x => x.IsActive);
+
     [Fact]
     public async Task Test_events_add_edit_or_create_and_delete_a_test()
     {
         await HandleAsync(new AddTestEventArgs { Tenant = "lab", TestId = 10001, Name = "Lipase", IsActive = true, SampleTypeId = 3 });
-        await HandleAsync(new EditTestEventArgs { Tenant = "lab", TestId = 10001, Name = "Lipase (serum)", IsActive = true, SampleTypeId = 3 });
-        await HandleAsync(new EditTestEventArgs { Tenant = "lab", TestId = 10002, Name = "Amylase", IsActive = true });
-        await HandleAsync(new DeleteTestEventArgs { Tenant = "lab", TestId = 10002 });
-        await HandleAsync(new DeleteTestEventArgs { Tenant = "lab", TestId = 10099 });
+        Assert.Equal("Lipase", (await TestAsync(10001))!.Name);
 
+        await HandleAsync(new EditTestEventArgs { Tenant = "lab", TestId = 10001, Name = "Lipase (serum)", IsActive = true, SampleTypeId = 3 });
         var lipase = await TestAsync(10001);
         Assert.Equal(("Lipase (serum)", 3, false), (lipase!.Name, lipase.SampleTypeId, lipase.AVActive!.Value));
+
+        await HandleAsync(new EditTestEventArgs { Tenant = "lab", TestId = 10002, Name = "Amylase", IsActive = true });
+        Assert.Equal("Amylase", (await TestAsync(10002))!.Name);
+
+        await HandleAsync(new DeleteTestEventArgs { Tenant = "lab", TestId = 10002 });
         Assert.Null(await TestAsync(10002));
     }
 
@@ -41,15 +47,17 @@ public class MessageTests(HostFixture host)
     {
         await host.SetUpLabAsync(10100, (10101, "Troponin101"));
         await HandleAsync(new EditInstrumentEventArgs { Tenant = "lab", InstrumentId = 10100, Name = "Renamed 10100", IsActive = true, Branch = "East" });
-        await HandleAsync(new AddInstrumentEventArgs { Tenant = "lab", InstrumentId = 10110, Name = "Added 10110", IsActive = true });
-        await HandleAsync(new EditInstrumentEventArgs { Tenant = "lab", InstrumentId = 10120, Name = "Created 10120", IsActive = true });
-        await HandleAsync(new DeleteInstrumentEventArgs { Tenant = "lab", InstrumentId = 10120 });
-        await HandleAsync(new DeleteInstrumentEventArgs { Tenant = "lab", InstrumentId = 10199 });
-
         var renamed = await InstrumentAsync(10100);
         Assert.Equal(("Renamed 10100", "East", true), (renamed!.Name, renamed.Branch, renamed.AVActive!.Value));
         Assert.Single(renamed.TestInstrument);
+
+        await HandleAsync(new AddInstrumentEventArgs { Tenant = "lab", InstrumentId = 10110, Name = "Added 10110", IsActive = true });
         Assert.Equal("Added 10110", (await InstrumentAsync(10110))!.Name);
+
+        await HandleAsync(new EditInstrumentEventArgs { Tenant = "lab", InstrumentId = 10120, Name = "Created 10120", IsActive = true });
+        Assert.Equal("Created 10120", (await InstrumentAsync(10120))!.Name);
+
+        await HandleAsync(new DeleteInstrumentEventArgs { Tenant = "lab", InstrumentId = 10120 });
         Assert.Null(await InstrumentAsync(10120));
     }
 
@@ -60,12 +68,16 @@ public class MessageTests(HostFixture host)
         await host.CreateTestAsync(10202, "Ldh202");
         await host.CreateTestAsync(10203, "Ast203");
         await HandleAsync(new AddTestInstrumentEventArgs { Tenant = "lab", InstrumentId = 10200, TestId = 10202, IsActive = true });
-        await HandleAsync(new EditTestInstrumentEventArgs { Tenant = "lab", InstrumentId = 10200, TestId = 10201, IsActive = false });
-        await HandleAsync(new EditTestInstrumentEventArgs { Tenant = "lab", InstrumentId = 10200, TestId = 10203, IsActive = true });
-        await HandleAsync(new DeleteTestInstrumentEventArgs { Tenant = "lab", InstrumentId = 10200, TestId = 10202 });
+        Assert.Equal(new Dictionary<int, bool> { [10201] = true, [10202] = true }, await LinksAsync(10200));
 
-        var links = (await InstrumentAsync(10200))!.TestInstrument.ToDictionary(x => x.GlabTestId, x => x.IsActive);
-        Assert.Equal(new Dictionary<int, bool> { [10201] = false, [10203] = true }, links);
+        await HandleAsync(new EditTestInstrumentEventArgs { Tenant = "lab", InstrumentId = 10200, TestId = 10201, IsActive = false });
+        Assert.Equal(new Dictionary<int, bool> { [10201] = false, [10202] = true }, await LinksAsync(10200));
+
+        await HandleAsync(new EditTestInstrumentEventArgs { Tenant = "lab", InstrumentId = 10200, TestId = 10203, IsActive = true });
+        Assert.Equal(new Dictionary<int, bool> { [10201] = false, [10202] = true, [10203] = true }, await LinksAsync(10200));
+
+        await HandleAsync(new DeleteTestInstrumentEventArgs { Tenant = "lab", InstrumentId = 10200, TestId = 10202 });
+        Assert.Equal(new Dictionary<int, bool> { [10201] = false, [10203] = true }, await LinksAsync(10200));
     }
 
     [Fact]

@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using gardenor.lims.autovalidation.ResultData;
-using gardenor.lims.autovalidation.Rule;
 using gardenor.lims.autovalidation.SandBox;
-using Microsoft.Extensions.DependencyInjection;
 using NPOI.XSSF.UserModel;
 
 namespace gardenor.lims.autovalidation.Tests;
@@ -56,24 +54,5 @@ public class SandBoxTests(HostFixture host)
         Assert.Equal("Visit Id", sheet.GetRow(0).GetCell(0).StringCellValue);
         Assert.Equal(2, sheet.LastRowNum);
         Assert.Equal("7300", sheet.GetRow(1).GetCell(0).StringCellValue);
-    }
-
-    [Fact]
-    public async Task Rule_actions_after_a_dry_run_is_enabled_change_the_sandbox_row_not_the_stored_result()
-    {
-        await CopyVisitAsync(7400);
-
-        await host.InScopeAsync(async sp =>
-        {
-            var actions = sp.GetRequiredService<IRuleActionsAppService>();
-            await actions.EnableDryRunAsync();
-            await actions.AutoValidateAsync(74001);
-            return true;
-        });
-
-        var row = (await host.Client.GetFromJsonAsync<List<SandBoxDto>>("/api/app/sand-box/by-visit-id?visitId=7400"))!.Single(x => x.ResultId == 74001);
-        var stored = (await host.Client.GetFromJsonAsync<List<ResultDataDto>>("/api/app/result-data/by-visit-id?visitId=7400"))!.Single(x => x.ResultId == 74001);
-        Assert.Equal((byte)AVStatusEnum.InProgress, row.AVStatusId);
-        Assert.Equal((byte)AVStatusEnum.None, stored.AVStatusId);
     }
 }

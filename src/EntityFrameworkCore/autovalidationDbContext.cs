@@ -58,7 +58,6 @@ public class autovalidationDbContext : AbpDbContext<autovalidationDbContext>
         builder.Entity<ResultDataEntity>(b =>
         {
             b.ToTable("ResultData");
-            b.HasIndex(x => x.ResultId);
             ConvertPreviousResults(b.Property(x => x.PreviousResults));
         });
 

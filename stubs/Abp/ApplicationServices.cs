@@ -18,7 +18,6 @@ using Volo.Abp.Validation;
 
 namespace Volo.Abp.Application
 {
-    [DependsOn(typeof(Volo.Abp.ObjectMapping.AbpObjectMappingModule))]
     public class AbpDddApplicationModule : AbpModule
     {
     }
@@ -142,7 +141,6 @@ namespace Volo.Abp.Application.Services
         protected virtual IQueryable<TEntity> ApplyPaging(IQueryable<TEntity> query, TGetListInput input) => input switch
         {
             IPagedResultRequest paged => query.Skip(paged.SkipCount).Take(paged.MaxResultCount),
-            ILimitedResultRequest limited => query.Take(limited.MaxResultCount),
             _ => query
         };
 
@@ -167,8 +165,6 @@ namespace Volo.Abp.Domain.Services
     public abstract class DomainService : ITransientDependency
     {
         public IAbpLazyServiceProvider LazyServiceProvider { get; set; } = default!;
-
-        protected IGuidGenerator GuidGenerator => LazyServiceProvider.LazyGetRequiredService<IGuidGenerator>();
 
         protected IAsyncQueryableExecuter AsyncExecuter => LazyServiceProvider.LazyGetRequiredService<IAsyncQueryableExecuter>();
     }

@@ -13,9 +13,6 @@ namespace Microsoft.Extensions.Hosting
         public static IHostBuilder UseAutofac(this IHostBuilder hostBuilder) =>
             hostBuilder.UseServiceProviderFactory(new AutofacServiceProviderFactory(EnablePropertyInjection));
 
-        public static void UseAutofac(this AbpApplicationCreationOptions options) =>
-            options.Services.AddSingleton<IServiceProviderFactory<ContainerBuilder>>(new AutofacServiceProviderFactory(EnablePropertyInjection));
-
         private static void EnablePropertyInjection(ContainerBuilder builder)
         {
             builder.ComponentRegistryBuilder.Registered += (_, registered) =>

@@ -2,12 +2,7 @@
 // project's contracts use.
 namespace Volo.Abp.Application.Dtos;
 
-public interface IEntityDto<TKey>
-{
-    TKey Id { get; set; }
-}
-
-public class EntityDto<TKey> : IEntityDto<TKey>
+public class EntityDto<TKey>
 {
     public TKey Id { get; set; } = default!;
 }
@@ -41,8 +36,7 @@ public interface ISortedResultRequest
 
 public class LimitedResultRequestDto : ILimitedResultRequest
 {
-    public static int DefaultMaxResultCount { get; set; } = 10;
-    public virtual int MaxResultCount { get; set; } = DefaultMaxResultCount;
+    public virtual int MaxResultCount { get; set; } = 10;
 }
 
 public class PagedResultRequestDto : LimitedResultRequestDto, IPagedResultRequest
@@ -57,11 +51,7 @@ public class PagedAndSortedResultRequestDto : PagedResultRequestDto, ISortedResu
 
 public class ListResultDto<T>
 {
-    public IReadOnlyList<T> Items { get; set; } = new List<T>();
-
-    public ListResultDto()
-    {
-    }
+    public IReadOnlyList<T> Items { get; set; }
 
     public ListResultDto(IReadOnlyList<T> items)
     {
@@ -72,10 +62,6 @@ public class ListResultDto<T>
 public class PagedResultDto<T> : ListResultDto<T>
 {
     public long TotalCount { get; set; }
-
-    public PagedResultDto()
-    {
-    }
 
     public PagedResultDto(long totalCount, IReadOnlyList<T> items) : base(items)
     {

@@ -46,14 +46,9 @@ namespace Volo.Abp.Domain.Entities
 
     public class EntityNotFoundException : AbpException
     {
-        public Type? EntityType { get; }
-        public object? Id { get; }
-
         public EntityNotFoundException(Type entityType, object? id)
             : base($"There is no such an entity. Entity type: {entityType.FullName}, id: {id}")
         {
-            EntityType = entityType;
-            Id = id;
         }
     }
 }

@@ -4,7 +4,6 @@
 // completes; outside one it uses the scope's DbContext and saves each change at once.
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Volo.Abp.DependencyInjection;
@@ -24,19 +23,17 @@ namespace Volo.Abp.Linq
 
     public class AsyncQueryableExecuter : IAsyncQueryableExecuter, ISingletonDependency
     {
-        private static bool IsAsync<T>(IQueryable<T> queryable) => queryable.Provider is IAsyncQueryProvider;
-
         public Task<List<T>> ToListAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) =>
-            IsAsync(queryable) ? queryable.ToListAsync(cancellationToken) : Task.FromResult(queryable.ToList());
+            queryable.ToListAsync(cancellationToken);
 
         public Task<T> FirstAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) =>
-            IsAsync(queryable) ? queryable.FirstAsync(cancellationToken) : Task.FromResult(queryable.First());
+            queryable.FirstAsync(cancellationToken);
 
         public Task<T?> FirstOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) =>
-            IsAsync(queryable) ? queryable.FirstOrDefaultAsync(cancellationToken) : Task.FromResult(queryable.FirstOrDefault());
+            queryable.FirstOrDefaultAsync(cancellationToken);
 
         public Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) =>
-            IsAsync(queryable) ? queryable.CountAsync(cancellationToken) : Task.FromResult(queryable.Count());
+            queryable.CountAsync(cancellationToken);
     }
 }
 
@@ -54,7 +51,6 @@ namespace Volo.Abp.Domain.Repositories
         Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default);
         Task<TEntity?> FirstOrDefaultAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken = default);
         Task<bool> AnyAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken = default);
-        Task<long> GetCountAsync(CancellationToken cancellationToken = default);
     }
 
     public interface IReadOnlyRepository<TEntity, TKey> : IReadOnlyRepository<TEntity> where TEntity : class, IEntity<TKey>
@@ -106,9 +102,6 @@ namespace Volo.Abp.EntityFrameworkCore
             }
             return base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
         }
-
-        public override int SaveChanges(bool acceptAllChangesOnSuccess) =>
-            SaveChangesAsync(acceptAllChangesOnSuccess).GetAwaiter().GetResult();
     }
 
     public interface IDbContextProvider<TDbContext> where TDbContext : DbContext
@@ -182,9 +175,6 @@ namespace Volo.Abp.EntityFrameworkCore
 
         public virtual Task<bool> AnyAsync(Expression<Func<TEntity, bool>> predicate, CancellationToken cancellationToken = default) =>
             GetDbSet().AnyAsync(predicate, cancellationToken);
-
-        public virtual Task<long> GetCountAsync(CancellationToken cancellationToken = default) =>
-            GetDbSet().LongCountAsync(cancellationToken);
 
         public virtual async Task<TEntity?> FindAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default) =>
             await GetDbSet().FindAsync([id], cancellationToken);
@@ -310,7 +300,6 @@ namespace Microsoft.Extensions.DependencyInjection
                 var implementation = typeof(EfCoreRepository<,,>).MakeGenericType(typeof(TDbContext), entityType, keyType);
                 services.TryAddTransient(typeof(IRepository<,>).MakeGenericType(entityType, keyType), implementation);
                 services.TryAddTransient(typeof(IReadOnlyRepository<,>).MakeGenericType(entityType, keyType), implementation);
-                services.TryAddTransient(typeof(IRepository<>).MakeGenericType(entityType), implementation);
             }
             return services;
         }

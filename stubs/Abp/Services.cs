@@ -24,22 +24,20 @@ namespace Volo.Abp.MultiTenancy
 {
     public interface ICurrentTenant
     {
-        Guid? Id { get; }
         string? Name { get; }
         IDisposable Change(Guid? id, string? name = null);
     }
 
     public class CurrentTenant : ICurrentTenant, ISingletonDependency
     {
-        private static readonly AsyncLocal<(Guid? Id, string? Name)> Current = new();
+        private static readonly AsyncLocal<string?> Current = new();
 
-        public Guid? Id => Current.Value.Id;
-        public string? Name => Current.Value.Name;
+        public string? Name => Current.Value;
 
         public IDisposable Change(Guid? id, string? name = null)
         {
             var previous = Current.Value;
-            Current.Value = (id, name);
+            Current.Value = name;
             return new DisposeAction(() => Current.Value = previous);
         }
     }
@@ -77,12 +75,9 @@ namespace Volo.Abp.Validation
 {
     public class AbpValidationException : AbpException
     {
-        public IList<string> ValidationErrors { get; }
-
         public AbpValidationException(IList<string> validationErrors)
             : base("Your request is not valid: " + string.Join(" ", validationErrors))
         {
-            ValidationErrors = validationErrors;
         }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for Volo.Abp.Uow (not served by the registry). A unit of work owns the DbContexts made
 // inside it: its changes are saved when it completes and dropped when it fails or is disposed
-// uncompleted; OnCompleted handlers run after completion; requiresNew gives it its own DbContexts.
+// uncompleted; OnCompleted handlers run after completion; each one (every caller asks requiresNew) has its own DbContexts.
 using System.Data;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.DependencyInjection;
@@ -14,19 +14,16 @@ public class UnitOfWorkAttribute : Attribute
 
 public class UnitOfWorkFailedEventArgs : EventArgs
 {
-    public IUnitOfWork UnitOfWork { get; }
     public Exception? Exception { get; }
 
-    public UnitOfWorkFailedEventArgs(IUnitOfWork unitOfWork, Exception? exception)
+    public UnitOfWorkFailedEventArgs(Exception? exception)
     {
-        UnitOfWork = unitOfWork;
         Exception = exception;
     }
 }
 
 public interface IUnitOfWork : IDisposable
 {
-    bool IsCompleted { get; }
     event EventHandler<UnitOfWorkFailedEventArgs> Failed;
     void OnCompleted(Func<Task> handler);
     Task SaveChangesAsync(CancellationToken cancellationToken = default);
@@ -38,7 +35,7 @@ public interface IUnitOfWork : IDisposable
 public interface IUnitOfWorkManager
 {
     IUnitOfWork? Current { get; }
-    IUnitOfWork Begin(bool requiresNew = false, bool isTransactional = false, IsolationLevel? isolationLevel = null, int? timeout = null);
+    IUnitOfWork Begin(bool requiresNew = false, bool isTransactional = false, IsolationLevel? isolationLevel = null);
 }
 
 public class UnitOfWorkManager : IUnitOfWorkManager, ISingletonDependency
@@ -47,14 +44,9 @@ public class UnitOfWorkManager : IUnitOfWorkManager, ISingletonDependency
 
     public IUnitOfWork? Current => Ambient.Value;
 
-    public IUnitOfWork Begin(bool requiresNew = false, bool isTransactional = false, IsolationLevel? isolationLevel = null, int? timeout = null)
+    public IUnitOfWork Begin(bool requiresNew = false, bool isTransactional = false, IsolationLevel? isolationLevel = null)
     {
         var outer = Ambient.Value;
-        if (!requiresNew && outer != null)
-        {
-            return new ChildUnitOfWork(outer);
-        }
-
         var unitOfWork = new UnitOfWork(() => Ambient.Value = outer);
         Ambient.Value = unitOfWork;
         return unitOfWork;
@@ -69,7 +61,7 @@ public class UnitOfWork : IUnitOfWork
     private Exception? Exception;
     private bool IsDisposed;
 
-    public bool IsCompleted { get; private set; }
+    private bool IsCompleted;
     public event EventHandler<UnitOfWorkFailedEventArgs>? Failed;
 
     public UnitOfWork(Action restoreOuter)
@@ -138,40 +130,11 @@ public class UnitOfWork : IUnitOfWork
         RestoreOuter();
         if (!IsCompleted || Exception != null)
         {
-            Failed?.Invoke(this, new UnitOfWorkFailedEventArgs(this, Exception));
+            Failed?.Invoke(this, new UnitOfWorkFailedEventArgs(Exception));
         }
         foreach (var dbContext in DbContexts.Values)
         {
             dbContext.Dispose();
         }
-    }
-}
-
-/// <summary>Joins the ambient unit of work: completing or disposing it leaves the outer one to decide.</summary>
-public class ChildUnitOfWork : IUnitOfWork
-{
-    private readonly IUnitOfWork Parent;
-
-    public ChildUnitOfWork(IUnitOfWork parent)
-    {
-        Parent = parent;
-    }
-
-    public bool IsCompleted => Parent.IsCompleted;
-
-    public event EventHandler<UnitOfWorkFailedEventArgs> Failed
-    {
-        add => Parent.Failed += value;
-        remove => Parent.Failed -= value;
-    }
-
-    public void OnCompleted(Func<Task> handler) => Parent.OnCompleted(handler);
-    public Task SaveChangesAsync(CancellationToken cancellationToken = default) => Parent.SaveChangesAsync(cancellationToken);
-    public Task CompleteAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public Task RollbackAsync(CancellationToken cancellationToken = default) => Parent.RollbackAsync(cancellationToken);
-    public TDbContext GetOrCreateDbContext<TDbContext>(IServiceProvider serviceProvider) where TDbContext : DbContext => Parent.GetOrCreateDbContext<TDbContext>(serviceProvider);
-
-    public void Dispose()
-    {
     }
 }

@@ -52,8 +52,6 @@ public class GardenorQueryLanguageVisitor : gardenorQueryLangGrammerBaseVisitor<
 
     private static double? NumericResult(ResultDataDto? result) => Number(result?.Result);
 
-    public override object VisitFunctionCall(gardenorQueryLangGrammerParser.FunctionCallContext context) => Visit(context.GetChild(0));
-
     public override object VisitIsRequested(gardenorQueryLangGrammerParser.IsRequestedContext context) => ResultOfTest(context.argument()) != null;
 
     public override object VisitIsnotrequested(gardenorQueryLangGrammerParser.IsnotrequestedContext context) => ResultOfTest(context.argument()) == null;
