@@ -8,19 +8,8 @@ namespace gardenor.lims.autovalidation.Instrument
     {
         public static CreateInstrumentDto ToCreateInstrumentDto(this gardenor.lims.autovalidation.av.EventArgs.AddInstrumentEventArgs source)
         {
-            // Auto-validation always starts switched off for an instrument created from an event.
-            return new CreateInstrumentDto
-            {
-                GlabInstrumentId = source.InstrumentId,
-                Name = source.Name,
-                IsActive = source.IsActive,
-                Branch = source.Branch,
-                AVActive = false
-            };
-        }
-
-        public static CreateInstrumentDto ToCreateInstrumentDto(this gardenor.lims.autovalidation.av.EventArgs.EditInstrumentEventArgs source)
-        {
+            // Serves the edit event too (it derives from the add event): auto-validation always
+            // starts switched off for an instrument created from an event.
             return new CreateInstrumentDto
             {
                 GlabInstrumentId = source.InstrumentId,

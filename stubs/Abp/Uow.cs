@@ -1,6 +1,7 @@
 // Stand-in for Volo.Abp.Uow (not served by the registry). A unit of work owns the DbContexts made
 // inside it: its changes are saved when it completes and dropped when it fails or is disposed
-// uncompleted; OnCompleted handlers run after completion; each one (every caller asks requiresNew) has its own DbContexts.
+// uncompleted; OnCompleted handlers run after completion; each has its own DbContexts (every
+// caller asks requiresNew).
 using System.Data;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.DependencyInjection;
