@@ -73,6 +73,7 @@ public class AutoValidationTests(HostFixture host)
     [InlineData("qc not acceptable", 6430)]
     [InlineData("flag", 6440)]
     [InlineData("delta beyond", 6450)]
+    [InlineData("delta percentage from a negative result", 6470)]
     [InlineData("no link", 6460)]
     public async Task A_failing_link_of_the_chain_stops_the_result(string stoppingCase, int id)
     {
@@ -104,6 +105,10 @@ public class AutoValidationTests(HostFixture host)
             case "delta beyond":
                 (testUpdate.DeltaCheckDayCount, testUpdate.DeltaCheckIsPercentage, testUpdate.DeltaCheckValue) = (3, false, 5);
                 change = r => r.PreviousResults = [new PreviousResultDto { Result = "80", TestStatusId = (int)TestStatusEnum.Approved, ResultDate = DateTime.Now.AddDays(-1) }];
+                break;
+            case "delta percentage from a negative result":
+                (testUpdate.DeltaCheckDayCount, testUpdate.DeltaCheckIsPercentage, testUpdate.DeltaCheckValue) = (3, true, 50);
+                change = r => r.PreviousResults = [new PreviousResultDto { Result = "-100", TestStatusId = (int)TestStatusEnum.Approved, ResultDate = DateTime.Now.AddDays(-1) }];
                 break;
         }
         var result = await host.StoreResultAsync(id, id * 10 + 1, id, id + 1, test.Name, "95", change);

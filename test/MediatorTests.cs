@@ -38,7 +38,7 @@ public class MediatorTests(HostFixture host)
     }
 
     [Theory]
-    [InlineData("no config", null)]
+    [InlineData("no config", "2")]
     [InlineData("no previous results", "2")]
     [InlineData("last result too old", "4")]
     [InlineData("within threshold", null)]

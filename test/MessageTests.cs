@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using RabbitMQ.Client;
 using Volo.Abp.EventBus.RabbitMq;
+using Volo.Abp.Validation;
 
 namespace gardenor.lims.autovalidation.Tests;
 
@@ -28,8 +29,10 @@ public class MessageTests(HostFixture host)
     [Fact]
     public async Task Test_events_add_edit_or_create_and_delete_a_test()
     {
-        await HandleAsync(new AddTestEventArgs { Tenant = "lab", TestId = 10001, Name = "Lipase", IsActive = true, SampleTypeId = 3 });
+        var add = new AddTestEventArgs { Tenant = "lab", TestId = 10001, Name = "Lipase", IsActive = true, SampleTypeId = 3 };
+        await HandleAsync(add);
         Assert.Equal("Lipase", (await TestAsync(10001))!.Name);
+        await Assert.ThrowsAsync<AbpValidationException>(() => HandleAsync(add));
 
         await HandleAsync(new EditTestEventArgs { Tenant = "lab", TestId = 10001, Name = "Lipase (serum)", IsActive = true, SampleTypeId = 3 });
         var lipase = await TestAsync(10001);
@@ -51,8 +54,10 @@ public class MessageTests(HostFixture host)
         Assert.Equal(("Renamed 10100", "East", true), (renamed!.Name, renamed.Branch, renamed.AVActive!.Value));
         Assert.Single(renamed.TestInstrument);
 
-        await HandleAsync(new AddInstrumentEventArgs { Tenant = "lab", InstrumentId = 10110, Name = "Added 10110", IsActive = true });
+        var add = new AddInstrumentEventArgs { Tenant = "lab", InstrumentId = 10110, Name = "Added 10110", IsActive = true };
+        await HandleAsync(add);
         Assert.Equal("Added 10110", (await InstrumentAsync(10110))!.Name);
+        await Assert.ThrowsAsync<AbpValidationException>(() => HandleAsync(add));
 
         await HandleAsync(new EditInstrumentEventArgs { Tenant = "lab", InstrumentId = 10120, Name = "Created 10120", IsActive = true });
         Assert.Equal("Created 10120", (await InstrumentAsync(10120))!.Name);
@@ -104,7 +109,7 @@ public class MessageTests(HostFixture host)
     {
         await host.SetUpLabAsync(10500);
         await host.CreateTestAsync(10501, "Ferritin501");
-        await HandleAsync(new ResultDataEventArgs { Tenant = "lab", VisitId = 105, SampleId = 105, ResultId = 10501, InstrumentId = 10500, TestId = 10501, TestName = "Ferritin501", TestStatusId = 2 });
+        await Assert.ThrowsAsync<AbpValidationException>(() => HandleAsync(new ResultDataEventArgs { Tenant = "lab", VisitId = 105, SampleId = 105, ResultId = 10501, InstrumentId = 10500, TestId = 10501, TestName = "Ferritin501", TestStatusId = 2 }));
         Assert.Empty(await host.InScopeAsync(sp => sp.GetRequiredService<IResultDataAppService>().GetByVisitIdAsync(105)));
     }
 

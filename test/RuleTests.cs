@@ -63,6 +63,15 @@ public class RuleTests(HostFixture host)
         return Task.FromResult(listener.GetRuleData());
     });
 
+    [Fact]
+    public async Task Walk_without_results_collects_each_condition_unevaluated()
+    {
+        var ruleData = await WalkAsync(TwoRules, null!);
+
+        Assert.Equal(["""isResulted("Glucose5")&&resultinrange("Glucose5"70110)""", """asnumber(resultOf("Urea5"))>50||flagcontain("Urea5""H")"""],
+            ruleData.Select(x => x.RuleWhenExpression));
+    }
+
     [Theory]
     [InlineData("""isRequested("GLU") && isnotrequested("NA")""", true)]
     [InlineData("""isRequested("CANCELLED")""", false)]

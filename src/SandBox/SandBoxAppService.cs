@@ -76,16 +76,15 @@ namespace gardenor.lims.autovalidation.SandBox
                 return sorting;
             }
 
-            // Only the first matching alias is replaced; a sort string naming both testName and
-            // instrumentName keeps instrumentName unmapped. For example "testName desc" becomes
+            // Each alias is mapped to its property path. For example "testName desc" becomes
             // "Test.Name desc".
             if (sorting.Contains("testName", StringComparison.OrdinalIgnoreCase))
             {
-                return sorting.Replace("testName", "Test.Name", StringComparison.OrdinalIgnoreCase);
+                sorting = sorting.Replace("testName", "Test.Name", StringComparison.OrdinalIgnoreCase);
             }
-            else if (sorting.Contains("instrumentName", StringComparison.OrdinalIgnoreCase))
+            if (sorting.Contains("instrumentName", StringComparison.OrdinalIgnoreCase))
             {
-                return sorting.Replace("instrumentName", "Instrument.Name", StringComparison.OrdinalIgnoreCase);
+                sorting = sorting.Replace("instrumentName", "Instrument.Name", StringComparison.OrdinalIgnoreCase);
             }
 
             return sorting;

@@ -28,19 +28,19 @@ public class DeltaCheckHandler : ICommandHandler<DeltaCheckCommand, ExecutionRes
         // configuration.
         if(command.TestDto.ToString()==string.Empty || !TestHasDeltaCheckConfiguration(command.TestDto))
         {
-            result = ExecutionResult.Failure(new Error("2","Test doesn't have a delta check config"));
+            return ExecutionResult.Failure(new Error("2","Test doesn't have a delta check config"));
         }
         else if(!command.TestDto.DeltaCheckValue.HasValue)
         {
-              result = ExecutionResult.Failure(new Error("3","Test delta check value is null. Delta check cannot be completed"));
+              return ExecutionResult.Failure(new Error("3","Test delta check value is null. Delta check cannot be completed"));
         }
         else if(command.TestDto.DeltaCheckIsPercentage==null)
         {
-              result = ExecutionResult.Failure(new Error("4","Test delta check is percentage is null. Delta check cannot be completed"));
+              return ExecutionResult.Failure(new Error("4","Test delta check is percentage is null. Delta check cannot be completed"));
         }
         else if(command.TestDto.DeltaCheckDayCount==null)
         {
-              result = ExecutionResult.Failure(new Error("5","Test delta check day count is null. Delta check cannot be completed"));
+              return ExecutionResult.Failure(new Error("5","Test delta check day count is null. Delta check cannot be completed"));
         }
 
         else

@@ -73,6 +73,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
             catch (Exception ex)
             {
                 Logger.LogCritical(ex, "This Error {error} was Detected In Service : {service}, Method : {method}", ex.Message, $"{nameof(AddInstrumentEventHandler)}", $"{nameof(HandleEventAsync)}");
+                throw;
             }
         }
         /// <summary>

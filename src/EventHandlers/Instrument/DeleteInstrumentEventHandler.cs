@@ -37,8 +37,8 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
         }
 
         /// <summary>
-        /// Every exception is caught below, so a failure never reaches the event bus and the event
-        /// counts as handled either way.
+        /// Every exception is logged as critical below and passed on, so a failed delete does not
+        /// count as handled.
         /// </summary>
         [UnitOfWork]
         public async Task HandleEventAsync(DeleteInstrumentEventArgs eventData)
@@ -71,7 +71,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
                             var localizer = LazyServiceProvider.LazyGetRequiredService<IStringLocalizer<autovalidationResource>>();
 
                             Logger.LogWarning("{errorCode} instrumentId: {instrumentId}, Service : {service}, Method : {method}",
-                                localizer["autovalidation:412"], instrumentId, nameof(EditInstrumentEventArgs), nameof(HandleEventAsync));
+                                localizer["autovalidation:412"], eventData.InstrumentId, nameof(DeleteInstrumentEventArgs), nameof(HandleEventAsync));
 
                             // An unknown instrument is not an error: nothing is deleted and the
                             // event is dropped.
@@ -91,6 +91,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
             catch (Exception ex)
             {
                 Logger.LogCritical(ex, "This Error {error} was Detected In Service : {service}, Method : {method}", ex.Message, nameof(DeleteInstrumentEventArgs), nameof(HandleEventAsync));
+                throw;
             }
         }
 
@@ -101,7 +102,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
         public virtual Dictionary<string, string> GetScopeInformation(string instrumentId, string tenantName)
         {
             return new Dictionary<string, string> {
-            { "HandlerName", "AddInstrumentEventHandler" },
+            { "HandlerName", "DeleteInstrumentEventHandler" },
             { "CorrelationId", Guid.NewGuid().ToString() } ,
             {"TenantName",tenantName},
             {"InstrumentId",instrumentId}};

@@ -35,8 +35,8 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
         }
 
         /// <summary>
-        /// Every exception is caught below, so a failure never reaches the event bus and is visible
-        /// only in the critical log entry.
+        /// Every exception is logged as critical below and passed on, so the event bus sees the
+        /// failure and the unit of work is dropped.
         /// </summary>
         [UnitOfWork]
         public async Task HandleEventAsync(EditInstrumentEventArgs eventData)
@@ -69,7 +69,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
                             var localizer = LazyServiceProvider.LazyGetRequiredService<IStringLocalizer<autovalidationResource>>();
 
                             Logger.LogWarning("{errorCode} instrumentId: {instrumentId}, Service : {service}, Method : {method}",
-                                localizer["autovalidation:412"], instrumentId, nameof(EditInstrumentEventArgs), nameof(HandleEventAsync));
+                                localizer["autovalidation:412"], eventData.InstrumentId, nameof(EditInstrumentEventArgs), nameof(HandleEventAsync));
 
                             await InstrumentAppService.CreateAsync(InstrumentMapper.ToCreateInstrumentDto(eventData))
                                                         .ConfigureAwait(false);
@@ -100,6 +100,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
             catch (Exception ex)
             {
                 Logger.LogCritical(ex, "This Error {error} was Detected In Service : {service}, Method : {method}", ex.Message, nameof(EditInstrumentEventArgs), nameof(HandleEventAsync));
+                throw;
             }
         }
         /// <summary>

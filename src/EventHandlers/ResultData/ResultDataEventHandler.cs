@@ -92,6 +92,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.ResultData
             catch (Exception ex)
             {
                 Logger.LogCritical(ex, nameof(HandleEventAsync));
+                throw;
             }
         }
     }

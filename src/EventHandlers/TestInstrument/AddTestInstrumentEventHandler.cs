@@ -75,6 +75,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.TestInstrument
             catch (Exception ex)
             {
                 Logger.LogCritical(ex, nameof(AddTestInstrumentEventHandler));
+                throw;
             }
 
             Logger.LogInformation("AddTestInstrumentEventHandler End");

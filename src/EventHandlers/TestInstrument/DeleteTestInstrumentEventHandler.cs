@@ -71,6 +71,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.TestInstrument
             catch (Exception ex)
             {
                 Logger.LogCritical(ex, nameof(DeleteTestInstrumentEventHandler));
+                throw;
             }
 
             Logger.LogInformation("DeleteTestInstrumentEventArgs End");

@@ -90,6 +90,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.TestInstrument
             catch (Exception ex)
             {
                 Logger.LogCritical(ex, nameof(EditTestInstrumentEventHandler));
+                throw;
             }
 
             Logger.LogInformation("EditTestInstrumentEventArgs End");

@@ -218,7 +218,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
       // A function call nested as the argument of another call is not replaced on its own; only
       // the outermost call is turned into a value, so the inner call text stays part of the outer
       // call's text when that is matched and replaced.
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         bool businessrulecondition = (bool)GardenorQueryLangVisitor.VisitIsRequested(context);
         // Each call's text in the stored condition is swapped for its value, leaving plain
@@ -230,7 +230,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitIsResulted(gardenorQueryLangGrammerParser.IsResultedContext context)
     {
       base.ExitIsResulted(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         bool businessrulecondition = (bool)GardenorQueryLangVisitor.VisitIsResulted(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), businessrulecondition.ToString());
@@ -239,7 +239,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitHasPreviousResults(gardenorQueryLangGrammerParser.HasPreviousResultsContext context)
     {
       base.ExitHasPreviousResults(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         bool businessrulecondition = (bool)GardenorQueryLangVisitor.VisitHasPreviousResults(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), businessrulecondition.ToString());
@@ -248,7 +248,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitTestResultStatusOf(gardenorQueryLangGrammerParser.TestResultStatusOfContext context)
     {
       base.ExitTestResultStatusOf(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitTestResultStatusOf(context);
         // Status and result values are inserted as quoted, escaped string literals so the
@@ -260,7 +260,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitResultOf(gardenorQueryLangGrammerParser.ResultOfContext context)
     {
       base.ExitResultOf(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitResultOf(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), ToStringLiteral(result));
@@ -269,7 +269,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitAsnumber(gardenorQueryLangGrammerParser.AsnumberContext context)
     {
       base.ExitAsnumber(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitAsnumber(context);
         // Unlike the status and result calls, these values are inserted through ToString without
@@ -281,7 +281,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitIsnotrequested(gardenorQueryLangGrammerParser.IsnotrequestedContext context)
     {
       base.ExitIsnotrequested(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitIsnotrequested(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), result.ToString());
@@ -290,7 +290,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitIsnormal(gardenorQueryLangGrammerParser.IsnormalContext context)
     {
       base.ExitIsnormal(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitIsnormal(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), result.ToString());
@@ -299,7 +299,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitIsabnormal(gardenorQueryLangGrammerParser.IsabnormalContext context)
     {
       base.ExitIsabnormal(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitIsabnormal(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), result.ToString());
@@ -308,7 +308,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitResultinrange(gardenorQueryLangGrammerParser.ResultinrangeContext context)
     {
       base.ExitResultinrange(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitResultinrange(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), result.ToString());
@@ -317,7 +317,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitResultinvalidationrange(gardenorQueryLangGrammerParser.ResultinvalidationrangeContext context)
     {
       base.ExitResultinvalidationrange(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitResultinvalidationrange(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), result.ToString());
@@ -326,7 +326,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitIscritical(gardenorQueryLangGrammerParser.IscriticalContext context)
     {
       base.ExitIscritical(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitIscritical(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), result.ToString());
@@ -335,7 +335,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitResultcontain(gardenorQueryLangGrammerParser.ResultcontainContext context)
     {
       base.ExitResultcontain(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitResultcontain(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), result.ToString());
@@ -344,7 +344,7 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     public override void ExitFlagcontain(gardenorQueryLangGrammerParser.FlagcontainContext context)
     {
       base.ExitFlagcontain(context);
-      if(context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
+      if(ResultDataDtos != null && ResultDataDtos.Length > 0 && context.Parent.Parent.Payload.GetType() != typeof(gardenorQueryLangGrammerParser.ArgumentContext))
       {
         var result = GardenorQueryLangVisitor.VisitFlagcontain(context);
         RuleData[Counter].RuleWhenExpression = RuleData[Counter].RuleWhenExpression.Replace(context.GetText(), result.ToString());

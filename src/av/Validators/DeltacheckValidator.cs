@@ -158,7 +158,7 @@ namespace gardenor.lims.autovalidation.av.Validators
 
             // If previousVal is 0, float division gives infinity or NaN, and either makes the
             // comparison false.
-            return dif / previousVal * 100d < value;
+            return dif / Math.Abs(previousVal) * 100d < value;
         }
     }
 }

@@ -60,9 +60,10 @@ public class AddTestEventHandler:
         catch (System.Exception ex)
         {
 
-            // Errors are logged as critical and swallowed, so the event bus sees the event as
-            // handled and does not retry it.
+            // Errors are logged as critical and passed on, so the event bus sees the failure and
+            // the unit of work is rolled back.
             Logger.LogCritical(ex, "This Error {error} was Detected In Service : {service}, Method : {method}", ex.Message, nameof(AddTestEventHandler), nameof(HandleEventAsync));
+            throw;
         }
     }
 

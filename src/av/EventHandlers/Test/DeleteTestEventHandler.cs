@@ -55,9 +55,8 @@ namespace gardenor.lims.autovalidation.av.EventHandlers.Test
                         {
                             var _localizer = LazyServiceProvider.LazyGetRequiredService<IStringLocalizer<autovalidationResource>>();
 
-                            // This logs id, which is always null here; the incoming
-                            // eventData.TestId is only in the log scope.
-                            Logger.LogWarning("{errorCode} TestId: {testId}, Service : {service}, Method : {method}", _localizer["autovalidation:413"], id, nameof(DeleteTestEventHandler), nameof(HandleEventAsync));
+                            // The incoming eventData.TestId is logged, as no local id was found.
+                            Logger.LogWarning("{errorCode} TestId: {testId}, Service : {service}, Method : {method}", _localizer["autovalidation:413"], eventData.TestId, nameof(DeleteTestEventHandler), nameof(HandleEventAsync));
 
                             return;
                         }
@@ -73,6 +72,7 @@ namespace gardenor.lims.autovalidation.av.EventHandlers.Test
             catch (Exception error)
             {
                 Logger.LogCritical(error, "This Error {error} was Detected In Service : {service}, Method : {method}", error.Message, nameof(DeleteTestEventHandler), nameof(HandleEventAsync));
+                throw;
             }
         }
 

@@ -55,7 +55,7 @@ namespace gardenor.lims.autovalidation.av.EventHandlers.Test
                         {
                             var _localizer = LazyServiceProvider.LazyGetRequiredService<IStringLocalizer<autovalidationResource>>();
 
-                            Logger.LogWarning("{errorCode} TestId: {testId}, Service : {service}, Method : {method}", _localizer["autovalidation:413"], testId, nameof(EditTestEventHandler), nameof(HandleEventAsync));
+                            Logger.LogWarning("{errorCode} TestId: {testId}, Service : {service}, Method : {method}", _localizer["autovalidation:413"], eventData.TestId, nameof(EditTestEventHandler), nameof(HandleEventAsync));
 
                             // An edit for an unknown test creates it, so the local copy can catch
                             // up even if the create event was never seen.
@@ -85,6 +85,7 @@ namespace gardenor.lims.autovalidation.av.EventHandlers.Test
             catch (Exception error)
             {
                 Logger.LogCritical(error, "This Error {error} was Detected In Service : {service}, Method : {method}", error.Message, nameof(EditTestEventHandler), nameof(HandleEventAsync));
+                throw;
             }
         }
 
