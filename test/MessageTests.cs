@@ -7,6 +7,7 @@ using gardenor.lims.autovalidation.Test;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using RabbitMQ.Client;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.RabbitMq;
 using Volo.Abp.Validation;
 
@@ -58,6 +59,8 @@ public class MessageTests(HostFixture host)
         await HandleAsync(add);
         Assert.Equal("Added 10110", (await InstrumentAsync(10110))!.Name);
         await Assert.ThrowsAsync<AbpValidationException>(() => HandleAsync(add));
+        await Assert.ThrowsAsync<EntityNotFoundException>(() => HandleAsync(new AddInstrumentEventArgs { Tenant = "nowhere", InstrumentId = 10130, Name = "Unknown tenant", IsActive = true }));
+        Assert.Null(await InstrumentAsync(10130));
 
         await HandleAsync(new EditInstrumentEventArgs { Tenant = "lab", InstrumentId = 10120, Name = "Created 10120", IsActive = true });
         Assert.Equal("Created 10120", (await InstrumentAsync(10120))!.Name);

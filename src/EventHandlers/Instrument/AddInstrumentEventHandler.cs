@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Services;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
@@ -54,7 +55,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
                     var tenant = await LazyServiceProvider
                             .LazyGetService<ITenantStore>()
                             .FindAsync(eventData.Tenant)
-                            .ConfigureAwait(false);
+                            .ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant);
 
                     using (CurrentTenant.Change(tenant?.Id))
                     {

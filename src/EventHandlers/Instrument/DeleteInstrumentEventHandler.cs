@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using System.Diagnostics.CodeAnalysis;
 using Volo.Abp.Application.Services;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
@@ -51,12 +52,11 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
                 {
                     Logger.LogDebug("DeleteInstrumentEventHandler Begin, Service : {service}, Method : {method}", nameof(DeleteInstrumentEventArgs), nameof(HandleEventAsync));
 
-                    // If the tenant name is not found, the lookup yields null and the tenant
-                    // changes to null. The lookup, delete and logs below then run outside any
-                    // tenant.
+                    // A tenant name the store does not know is refused, so the lookup, delete and
+                    // logs below never run outside the event's tenant.
                     using (CurrentTenant.Change(
                        (await LazyServiceProvider.LazyGetService<ITenantStore>()
-                          .FindAsync(eventData.Tenant).ConfigureAwait(false))?.Id))
+                          .FindAsync(eventData.Tenant).ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant)).Id))
                     {
                         // Resolved after the tenant switch so the lookup and the delete both run
                         // in the event's tenant.

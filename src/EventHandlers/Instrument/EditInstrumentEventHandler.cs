@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using System.Diagnostics.CodeAnalysis;
 using Volo.Abp.Application.Services;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
@@ -47,11 +48,11 @@ namespace gardenor.lims.autovalidation.EventHandlers.Instrument
                 {
                     Logger.LogDebug("EditInstrumentEventArgs Begin, Service : {service}, Method : {method}", nameof(EditInstrumentEventArgs), nameof(HandleEventAsync));
 
-                    // If the tenant name is not found, the tenant changes to null. The lookup and
-                    // the create or update then run outside any tenant.
+                    // A tenant name the store does not know is refused, so nothing runs outside
+                    // the event's tenant.
                     using (CurrentTenant.Change(
                        (await LazyServiceProvider.LazyGetService<ITenantStore>()
-                          .FindAsync(eventData.Tenant).ConfigureAwait(false))?.Id))
+                          .FindAsync(eventData.Tenant).ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant)).Id))
                     {
                         // Resolved inside the tenant scope so every call below sees the event's
                         // tenant.

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Services;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 
@@ -42,7 +43,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.ResultData
 
                     var resultDataAppService = LazyServiceProvider.LazyGetRequiredService<IResultDataAppService>();
                     var tenant = await LazyServiceProvider.LazyGetService<ITenantStore>().FindAsync(eventData.Tenant)
-                        .ConfigureAwait(false);
+                        .ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant);
 
                     // Both tenant id and name are set here, unlike the instrument handlers, which
                     // set only the id.

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Services;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 
@@ -37,10 +38,10 @@ namespace gardenor.lims.autovalidation.EventHandlers.TestInstrument
                 var tenant = await LazyServiceProvider
                     .LazyGetService<ITenantStore>()
                     .FindAsync(eventData.Tenant)
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant);
 
-                // If the tenant name is not found, tenant is null and the work runs with no tenant
-                // set.
+                // A tenant name the store does not know is refused, so the work never runs with no
+                // tenant set.
                 using (CurrentTenant.Change(tenant?.Id))
                 {
                     var testInstrument = ObjectMapper.Map<AddTestInstrumentEventArgs, TestInstrumentDto>(eventData);

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Services;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 
@@ -37,7 +38,7 @@ namespace gardenor.lims.autovalidation.EventHandlers.TestInstrument
                 var tenant = await LazyServiceProvider
                     .LazyGetService<ITenantStore>()
                     .FindAsync(eventData.Tenant)
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant);
 
                 using (CurrentTenant.Change(tenant?.Id))
                 {

@@ -3,6 +3,7 @@ using gardenor.lims.autovalidation.av.EventArgs;
 using gardenor.lims.autovalidation.Test;
 using Microsoft.Extensions.Logging;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
@@ -43,9 +44,9 @@ public class AddTestEventHandler:
             {
                 Logger.LogDebug("AddTestEventHandler Begin, Service : {service}, Method : {method}", nameof(AddTestEventHandler), nameof(HandleEventAsync));
 
-                // The tenant is looked up by name; when none is found, the Id is null and the
-                // create runs without a tenant.
-                var tenant = await LazyServiceProvider.LazyGetService<Volo.Abp.MultiTenancy.ITenantStore>().FindAsync(eventData.Tenant).ConfigureAwait(false);
+                // The tenant is looked up by name; when none is found, the event is refused and
+                // nothing is created without a tenant.
+                var tenant = await LazyServiceProvider.LazyGetService<Volo.Abp.MultiTenancy.ITenantStore>().FindAsync(eventData.Tenant).ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant);
 
                 using (CurrentTenant.Change(tenant?.Id))
                 {

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Transactions;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
@@ -40,9 +41,9 @@ namespace gardenor.lims.autovalidation.av.EventHandlers.Test
                 {
                     Logger.LogDebug("DeleteTestEventHandler Begin, Service : {service}, Method : {method}", nameof(DeleteTestEventHandler), nameof(HandleEventAsync));
 
-                    // The event carries the tenant by name; if the store finds no match, the
-                    // Change below runs with a null id, which is the host context.
-                    var tenant = await LazyServiceProvider.LazyGetService<ITenantStore>().FindAsync(eventData.Tenant).ConfigureAwait(false);
+                    // The event carries the tenant by name; if the store finds no match, the event
+                    // is refused rather than handled in the host context.
+                    var tenant = await LazyServiceProvider.LazyGetService<ITenantStore>().FindAsync(eventData.Tenant).ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant);
 
                     using (CurrentTenant.Change(tenant?.Id))
                     {

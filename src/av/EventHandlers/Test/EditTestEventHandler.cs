@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Transactions;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Threading;
@@ -42,9 +43,9 @@ namespace gardenor.lims.autovalidation.av.EventHandlers.Test
                 {
                     Logger.LogDebug("EditTestEventHandler Begin, Service : {service}, Method : {method}", nameof(EditTestEventHandler), nameof(HandleEventAsync));
 
-                    // A tenant name with no match leaves tenant null, and the work below runs in
-                    // the host context.
-                    var tenant = await LazyServiceProvider.LazyGetService<ITenantStore>().FindAsync(eventData.Tenant).ConfigureAwait(false);
+                    // A tenant name with no match is refused, so the work below never runs in the
+                    // host context.
+                    var tenant = await LazyServiceProvider.LazyGetService<ITenantStore>().FindAsync(eventData.Tenant).ConfigureAwait(false) ?? throw new EntityNotFoundException(typeof(TenantConfiguration), eventData.Tenant);
 
                     using (CurrentTenant.Change(tenant?.Id))
                     {
