@@ -228,16 +228,6 @@ namespace Volo.Abp.EntityFrameworkCore
                 {
                     return;
                 }
-                // Another instance of the same row loaded earlier in this DbContext gives way.
-                var key = node.Entry.Metadata.FindPrimaryKey()!.Properties;
-                var values = key.Select(p => node.Entry.Property(p.Name).CurrentValue).ToList();
-                foreach (var tracked in dbContext.ChangeTracker.Entries().Where(e => e.Metadata == node.Entry.Metadata && e.Entity != node.Entry.Entity).ToList())
-                {
-                    if (key.Select(p => tracked.Property(p.Name).CurrentValue).SequenceEqual(values))
-                    {
-                        tracked.State = EntityState.Detached;
-                    }
-                }
                 node.Entry.State = node.Entry.GetDatabaseValues() == null ? EntityState.Added : EntityState.Modified;
             });
         }
