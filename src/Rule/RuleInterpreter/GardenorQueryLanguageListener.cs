@@ -181,11 +181,10 @@ namespace gardenor.lims.autovalidation.Rule.RuleInterpreter
     {
       base.EnterStopautovalidate(context);
       if(ResultDataDtos == null){
-        // Every child of the argument list is added, which includes any separator tokens the
-        // grammar places between arguments.
-        for(byte i=0; i<context.argumentList().ChildCount; i++)
+        // Every argument of the list is added; separator tokens are not.
+        for(byte i=0; i<context.argumentList().argument().Length; i++)
         {
-          RuleData[Counter].AffectedTests.AddIfNotContains(context.argumentList().children[i].GetText().TrimStart('\"').TrimEnd('\"'));
+          RuleData[Counter].AffectedTests.AddIfNotContains(context.argumentList().argument()[i].GetText().TrimStart('\"').TrimEnd('\"'));
         }
       }
     }
